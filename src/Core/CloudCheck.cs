@@ -1,0 +1,49 @@
+using System;
+using System.Collections.Generic;
+
+namespace SaveBackups.Core;
+
+/// <summary>Asking the cloud folder whether it knows the attempt this game
+/// has reached.</summary>
+public static class CloudCheck
+{
+    /// <summary>A backup of THIS attempt that is AHEAD of what <paramref
+    /// name="listed"/> says the folder holds -- or null when it holds
+    /// everything that matters.</summary>
+    /// <remarks>
+    /// Only the counted backup kinds take part, and only those written after
+    /// <paramref name="settledUtc"/> when it is given.</remarks>
+    public static BackupMeta Behind(Progress listed, IReadOnlyList<BackupMeta> backups,
+        DateTime? settledUtc)
+    {
+        // Stays null when no counted backup passes the filters, and then the folder is taken to
+        // hold everything.
+        BackupMeta newest = null;
+        foreach (var b in backups)
+        {
+            // Kinds outside Play, Day and Manual never take part, however new they are.
+            if (!Counts(b.Kind)) continue;
+            // A backup written before the folder settled cannot be the
+            // behind one.
+            if (settledUtc.HasValue && b.CreatedUtc <= settledUtc.Value) continue;
+            // Strictly later wins, so on equal times the first one in the list is kept.
+            if (newest == null || b.CreatedUtc > newest.CreatedUtc) newest = b;
+        }
+        return newest != null && IsFurther(newest.Run.Progress, listed)
+            ? newest : null;
+    }
+
+    /// <summary>
+    /// Turn decides first and Day only breaks a tie: turn 3 day 1 is further than turn 2 day 9, and
+    /// equal progress is never further.
+    /// </summary>
+    static bool IsFurther(Progress backup, Progress listed) =>
+        backup.Turn > listed.Turn
+        || (backup.Turn == listed.Turn && backup.Day > listed.Day);
+
+    static bool Counts(BackupKind kind) => kind switch
+    {
+        BackupKind.Play or BackupKind.Day or BackupKind.Manual => true,
+        _ => false,
+    };
+}
