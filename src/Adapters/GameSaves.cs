@@ -256,7 +256,7 @@ internal sealed class GameSaves
             // These lines carry no labels, and the list gives no endless flag, so it is always
             // false here.
             runs.Add(new RunView(run.FileName, run.Name, run.Progress, "", "", "", "", "", "",
-                finished: run.IsFinished, endless: false) { SurvivorId = run.SurvivorId });
+                IsFinished: run.IsFinished, IsEndless: false) { SurvivorId = run.SurvivorId });
         }
         return runs;
     }

@@ -258,8 +258,8 @@ namespace SaveBackups.Adapters
                     }
                     // A repeated ID replaces the earlier row, so the last row read wins.
                     map[row.ID] = new Survivor(
-                        Text(config, row.Name, LanguageType.zh_CN) ?? "",
                         Text(config, row.Name, LanguageType.English) ?? NonEmpty(row.Name_Local) ?? "",
+                        Text(config, row.Name, LanguageType.zh_CN) ?? "",
                         row.NpcPic ?? "",
                         row.BgPic ?? "");
                 }
@@ -303,8 +303,8 @@ namespace SaveBackups.Adapters
                     var zh = Text(config, row.ItemName, LanguageType.zh_CN) ?? "#" + id;
                     var en = Text(config, row.ItemName, LanguageType.English) ?? NonEmpty(row.ItemName_Local) ?? zh;
                     map[id] = new ItemInfo(
-                        zh,
                         en,
+                        zh,
                         icons.Resolve(GameNames.NonEmpty(row.WebIcon) ?? GameNames.NonEmpty(row.Icon)) ?? "");
                 }
                 catch

@@ -57,7 +57,7 @@ internal sealed partial class Session
     private Dictionary<int, Survivor>? _survivors;
     private readonly HashSet<string> _warnedBehind = new(StringComparer.OrdinalIgnoreCase);
     private readonly WebKeyboard _keyboard = new();
-    private readonly PageMailbox _inbox = PageInbox.Listen("alrizo|savebackups|");
+    private readonly PageMailbox _inbox = PageInbox.Listen("slmod|savebackups|");
     private string? _playStem;               // the run whose minutes are being counted
     private double _playCheckAt;
     private double _lastPlayCheck;
@@ -1174,16 +1174,14 @@ internal sealed partial class Session
             }
             else if (_settings.AutoBackupToasts && answer.Item1 is { } meta)
             {
-                // Ending and victory backups are named by the ending when it has text, and others
-                // by the run name.
-                _page.Toast(Texts.Format(isDeleted ? Texts.Brought : Texts.Restored, GameLanguage.IsChinese(), meta.CreatedLocal(GameLanguage.IsChinese()), (meta.Kind == BackupKind.Ending || meta.Kind == BackupKind.Victory) && meta.Play is { Ending.Length: > 0 } play ? play.Ending : meta.Run.Name));
+                _page.Toast(Texts.Format(isDeleted ? Texts.BroughtBack : Texts.Restored, GameLanguage.IsChinese(), meta.Run.Name, meta.Run.Progress.Day + 1));
             }
 
             Refresh();
         }, ex => { _log($"restore failed: {ex}"); Refresh(); });
     }
 
-    // Takes a safety backup of a run the player is deleting.
+    // Takes a safety backup of a run the player is deleting, then has the game delete it.
     private void DeleteSave(string stem)
     {
         var saveFolder = _game.SaveFolder();
@@ -1200,9 +1198,12 @@ internal sealed partial class Session
         {
             switch (answer)
             {
-                case Result<BackupMeta>.Done done:
-                    // A safety backup is named in the toast as a manual one.
-                    _page.Toast(Texts.Format(Texts.Deleted, GameLanguage.IsChinese(), done.Value.CreatedLocal(GameLanguage.IsChinese()), Texts.Play(done.Value.Kind == BackupKind.Safety ? BackupKind.Manual : done.Value.Kind).Pick(GameLanguage.IsChinese())));
+                case Result<BackupMeta>.Done:
+                    // Only once the safety backup is made does the game delete the save.
+                    var (deleted, why) = _game.Delete(listed.FileName);
+                    _log(deleted ? $"deleted {listed.FileName}" : $"delete of {listed.FileName} refused: {why}");
+                    _page.Toast(deleted ? Texts.Format(Texts.Deleted, GameLanguage.IsChinese(), listed.Name, listed.Progress.Day + 1)
+                        : Texts.FailedLead.Pick(GameLanguage.IsChinese()) + why + ".", deleted ? ToastKind.Info : ToastKind.Error);
                     break;
                 case Result<BackupMeta>.Failed failed:
                     _page.Toast(Texts.FailedLead.Pick(GameLanguage.IsChinese()) + failed.Why + ".", ToastKind.Error);

@@ -38,6 +38,9 @@ internal sealed class WebPage
     public void Detail(string detailJson) => Run($".detail({ExiledToolkit.Web.JsText.Literal(detailJson)})");
     /// <summary>What has been brought in, or that there is none.</summary>
     public void Imports(string importsJson) => Run($".imports({ExiledToolkit.Web.JsText.Literal(importsJson)})");
+    /// <summary>A message on the game's screen, under the mod's name.</summary>
+    public void Toast(string text, ExiledToolkit.Kit.ToastKind kind = ExiledToolkit.Kit.ToastKind.Info, double seconds = 5) =>
+        ExiledToolkit.Kit.Toast.Show(SaveBackups.Core.Texts.Source.Pick(ExiledToolkit.Game.GameLanguage.IsChinese()), text, kind, seconds);
     public void Escape() => Run(".escape()");
     public void Done() => Run(".done()");
 

@@ -21,7 +21,8 @@ public static class CloudCheck
         BackupMeta newest = null;
         foreach (var b in backups)
         {
-            // Kinds outside Play, Day and Manual never take part, however new they are.
+            // Kinds outside Morning (the day's backup), Quit (the run as last played) and Manual never
+            // take part, however new they are.
             if (!Counts(b.Kind)) continue;
             // A backup written before the folder settled cannot be the
             // behind one.
@@ -43,7 +44,7 @@ public static class CloudCheck
 
     static bool Counts(BackupKind kind) => kind switch
     {
-        BackupKind.Play or BackupKind.Day or BackupKind.Manual => true,
+        BackupKind.Morning or BackupKind.Quit or BackupKind.Manual => true,
         _ => false,
     };
 }

@@ -22,7 +22,7 @@ public sealed class DiskWorker : IDisposable
 
     public bool IsBusy => Volatile.Read(ref _pending) > 0;
 
-    public void Run<T>(Func<T> job, Action<T> answer, Action<Exception> failed)
+    public void Run<T>(Func<T> job, Action<T> answer, Action<Exception> failed = null)
     {
         // Counted before the job is queued and only given back in Drain, so IsBusy stays true
         // until the main thread has run the answer, not just the job.
@@ -39,7 +39,8 @@ public sealed class DiskWorker : IDisposable
             }
             catch (Exception e)
             {
-                reply = () => failed(e);
+                // Without a handler of its own, a failure reaches the frame loop, which reports it.
+                reply = failed is null ? () => System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(e) : () => failed(e);
             }
             _answers.Enqueue(reply);
         });

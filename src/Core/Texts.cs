@@ -118,6 +118,39 @@ public static class Texts
         "正在游玩这个存档时不能这样做。请先返回标题画面。"
     );
 
+    /// <summary>A restore refused because a file of the save could not be replaced.</summary>
+    public static readonly Phrase RestoreBlocked = new(
+        "The save could not be replaced: a file of it is in use. Nothing was changed.",
+        "无法替换存档：它的某个文件正被占用。没有做任何更改。"
+    );
+
+    /// <summary>A restore refused because the backup's files are not of this save.</summary>
+    public static readonly Phrase RestoreMismatch = new(
+        "That backup does not belong to this save. Nothing was changed.",
+        "这个备份不属于该存档。没有做任何更改。"
+    );
+
+    /// <summary>A restore refused because the save now holds another run than the backup.</summary>
+    public static readonly Phrase RestoreBlockedRuns = new(
+        "The save now holds another run than that backup. Copy the backup as a new save instead.",
+        "该存档现在是另一局游戏，与这个备份不同。请改为把备份复制为新存档。"
+    );
+
+    /// <summary>A restore of a backup whose files are gone.</summary>
+    public static readonly Phrase RestoreGone = new(
+        "The files of that backup are gone. Nothing was changed.",
+        "这个备份的文件已不存在。没有做任何更改。"
+    );
+
+    /// <summary>A restore that failed for another reason.</summary>
+    public static readonly Phrase RestoreFailed = new(
+        "The restore failed, see BepInEx/save-backups.log.",
+        "恢复失败，详见 BepInEx/save-backups.log。"
+    );
+
+    /// <summary>The lead-in to a reason that is told as it is.</summary>
+    public static readonly Phrase FailedLead = new("That did not work: ", "操作失败：");
+
     /// <summary>
     /// Fills in a phrase in the chosen language.
     /// </summary>
