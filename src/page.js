@@ -190,7 +190,7 @@
       bc('duplicate', ['duplicate', s]) +
       (mine ? '' : bq(t('del'), t('cDelete', r.name), ['deletesave', s], 'sb-red')) +
       bc('folder', ['openfolder', s]) +
-      b('main', t('exportrun'), function () { ask({ title: t('exportrun') + ': ' + r.name, checks: [[t('exAll'), true], [t('exExtras'), true]] }, function (_, c) { cmd('exportrun', s, c[0], c[1]); }); }) +
+      b('main', t('exportrun'), function () { ask({ title: t('exportrun') + ': ' + r.name, checks: [[t('exAll'), true], [t('exExtras'), true]] }, function (_, c) { say('exportrun', s, c[0], c[1]); }); }) +
       bc('detail', ['detail', s]) +
       bn(r.name, r.note, function (v) { cmd('savenote', s, v); }) + '</div>';
     var ks = r.backups || [];

@@ -46,6 +46,9 @@ public static class Frames
         foreach (var component in Live.ToArray()) Call(component, "OnApplicationQuit");
     }
 
+    /// <summary>A new game start: the components of the one before are gone.</summary>
+    public static void Reset() => Live.Clear();
+
     internal static T Add<T>(T component) where T : MonoBehaviour
     {
         Live.Add(component);

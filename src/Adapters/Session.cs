@@ -924,14 +924,8 @@ internal sealed partial class Session
                 break;
 
             case PageCommand.BackUpNow:
-                if (_game.CurrentRun() is not null)
-                {
-                    BackUpRunning(BackupKind.Manual, isAsked: true);
-                }
-                else
-                {
-                    _page.Done();
-                }
+                // With no run, BackUpRunning says so and releases the page.
+                BackUpRunning(BackupKind.Manual, isAsked: true);
                 break;
 
             case PageCommand.BackUp backUpCommand:
@@ -1039,7 +1033,7 @@ internal sealed partial class Session
                 break;
 
             case PageCommand.BinPutBack putBackCommand:
-                OnDisk(() => _store.PutBack(putBackCommand.Stem, putBackCommand.Id), $"put back {putBackCommand.Id}", done: Texts.PutBack, arg: putBackCommand.Stem);
+                OnDisk(() => _store.PutBack(putBackCommand.Stem, putBackCommand.Id), $"put back {putBackCommand.Id}", done: Texts.PutBack, arg: RunName(putBackCommand.Stem));
                 break;
 
             case PageCommand.BinDelete binDeleteCommand:
@@ -1161,6 +1155,13 @@ internal sealed partial class Session
             return (meta, result);
         }, answer =>
         {
+            // The game took a deleted save off its list, so one brought back is listed again.
+            if (isDeleted && answer is { Item1: { } back, Item2: Result<Unit>.Done })
+            {
+                _game.AddEntry(RunFiles.MainFile(stem), back.Run.Name);
+                _game.RefreshEntry(RunFiles.MainFile(stem));
+            }
+
             if (answer.Item2 is Result<Unit>.Failed failed)
             {
                 _log($"restore of {stem}/{id} failed: {failed.Why}");
