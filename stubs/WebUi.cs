@@ -83,6 +83,14 @@ public static class WebUi
                     if (calls == null) context.Response.StatusCode = 410;
                     else Send(context, "application/json", JsonSerializer.Serialize(calls));
                     break;
+                case ("GET", "/file"):
+                    // The game's own browser shows the mod's file:// pictures; a page served over http may
+                    // not, so the document asks for them here, and only for files of the game's data folder.
+                    var path = Path.GetFullPath(request.QueryString["path"] ?? "");
+                    if (path.StartsWith(Path.GetFullPath(UnityEngine.Application.persistentDataPath) + "/") && File.Exists(path))
+                        Send(context, "image/jpeg", File.ReadAllBytes(path));
+                    else context.Response.StatusCode = 404;
+                    break;
                 case ("POST", "/log"):
                     var line = new StreamReader(request.InputStream, Encoding.UTF8).ReadToEnd();
                     Console.WriteLine("page -> " + Cut(line));
@@ -120,6 +128,8 @@ public static class WebUi
             + "addEventListener('error',e=>console.log('page error: '+e.message));"
             + "const run=code=>{const s=document.createElement('script');s.text=code;document.head.append(s);s.remove();};"
             + "scripts.forEach(run);"
+            + "new MutationObserver(()=>document.querySelectorAll('img[src^=\"file:\"]').forEach(i=>i.src='/file?path='+encodeURIComponent(decodeURIComponent(new URL(i.src).pathname))))"
+            + ".observe(document,{subtree:true,childList:true,attributes:true,attributeFilter:['src']});"
             + "(async()=>{for(;;){try{const r=await fetch('/calls?doc='+doc);if(r.status==410)return;if(!r.ok)throw 0;(await r.json()).forEach(run);}"
             + "catch{await new Promise(z=>setTimeout(z,1000));}}})();})();</script></body></html>";
     }
@@ -143,10 +153,11 @@ public static class WebUi
         }
     }
 
-    static void Send(HttpListenerContext context, string type, string text)
+    static void Send(HttpListenerContext context, string type, string text) => Send(context, type + "; charset=utf-8", Encoding.UTF8.GetBytes(text));
+
+    static void Send(HttpListenerContext context, string type, byte[] bytes)
     {
-        var bytes = Encoding.UTF8.GetBytes(text);
-        context.Response.ContentType = type + "; charset=utf-8";
+        context.Response.ContentType = type;
         context.Response.ContentLength64 = bytes.Length;
         context.Response.OutputStream.Write(bytes);
     }
