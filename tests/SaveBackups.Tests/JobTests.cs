@@ -204,7 +204,7 @@ public sealed class JobTests
     [Fact] // 13
     public void A_restore_takes_a_safety_backup_first_and_a_deleted_save_can_be_brought_back()
     {
-        using var w = RunAtTitle(out var stem, out var quit);
+        using var w = RunAtTitle(out var stem, out var quit, "[Toasts]\nAutoBackupToasts = true\n");
         GameWorld.Enter(stem);
         GameWorld.Morning();
         GameWorld.Quit();
@@ -215,11 +215,13 @@ public sealed class JobTests
         Assert.Equal(backup, File.ReadAllBytes(w.Save(stem)));
         Assert.Equal(BackupKind.Safety, w.Backups(stem).Last().Kind);
         Assert.NotNull(w.Note(stem).Settled);
+        Assert.Contains("toast info: Restored Ann to day 1.", w.Toasts);
 
         w.Page("deletesave", stem);
         w.Page("bringback", stem, quit.Id);
         Assert.Equal(backup, File.ReadAllBytes(w.Save(stem)));
         Assert.Equal(["Ann"], Listed);
+        Assert.Contains("toast info: Ann is back in your saves.", w.Toasts);
     }
 
     [Fact] // 14
@@ -253,6 +255,8 @@ public sealed class JobTests
         w.Page("copyasnew", stem, quit.Id);
         w.Page("snapshotasnew", stem, stem + ".1.snap");
         Assert.Equal(["Bea", "Bea (copy)", "Ann", "Bea (day 2 copy)"], Listed);
+        Assert.Contains("toast info: Renamed to Bea.", w.Toasts);
+        Assert.Contains("toast info: The game's snapshot of day 2 is now a new save: Bea (day 2 copy).", w.Toasts);
         var before = File.ReadAllBytes(w.Save(stem));
         foreach (var row in GameSingleton.Existing<GameSaveManager>().GetHistoryList().Skip(1).ToList())
         {
@@ -317,6 +321,7 @@ public sealed class JobTests
         w.Page("export", stem, quit.Id);
         w.Page("exportrun", stem, "0", "1");
         Assert.Equal(2, Directory.GetFiles(exports, stem + "-*.slsave").Length);
+        Assert.Contains(w.Toasts, toast => toast.StartsWith("toast info: Exported to " + stem + "-"));
 
         File.Copy(w.Save(stem), Path.Combine(import, "Loose.bytes"));
         w.Page("deletesave", stem);
