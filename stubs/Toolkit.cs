@@ -112,5 +112,4 @@ public static class HotkeyGate
     static readonly HashSet<string> Holders = new();
     public static void Hold(string holder) => Holders.Add(holder);
     public static void Release(string holder) => Holders.Remove(holder);
-    public static bool IsHeld => Holders.Count > 0;
 }
