@@ -1155,10 +1155,11 @@ internal sealed partial class Session
             return (meta, result);
         }, answer =>
         {
-            // The game took a deleted save off its list, so one brought back is listed again.
-            if (isDeleted && answer is { Item1: { } back, Item2: Result<Unit>.Done })
+            // The game took a deleted save off its list, so one brought back is listed again; either
+            // way the list's entry is corrected from the restored save.
+            if (answer is { Item1: { } back, Item2: Result<Unit>.Done })
             {
-                _game.AddEntry(RunFiles.MainFile(stem), back.Run.Name);
+                if (isDeleted) _game.AddEntry(RunFiles.MainFile(stem), back.Run.Name);
                 _game.RefreshEntry(RunFiles.MainFile(stem));
             }
 
@@ -1291,7 +1292,7 @@ internal sealed partial class Session
             var bad = 0;
             foreach (var outcome in outcomes)
             {
-                stored += outcome.IsDone ? 1 : 0;
+                stored += outcome.Count;
                 // An import already present counts neither as stored nor as bad. If every import
                 // was already there, the toast reports zero stored with no warning.
                 bad += outcome.IsDone || outcome.IsAlreadyThere ? 0 : 1;

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace SaveBackups.Tests;
 
-/// <summary>One test for each job of JOBS.md, numbered as there, each through the plug-in as Load joins it
+/// <summary>One test for each job the plug-in offers, numbered, each through the plug-in as Load joins it
 /// to the stand-in game, engine, page and toolkit.</summary>
 public sealed class JobTests
 {
@@ -216,6 +216,7 @@ public sealed class JobTests
         Assert.Equal(BackupKind.Safety, w.Backups(stem).Last().Kind);
         Assert.NotNull(w.Note(stem).Settled);
         Assert.Contains("toast info: Restored Ann to day 1.", w.Toasts);
+        Assert.Equal(0, GameSingleton.Existing<GameSaveManager>().GetHistoryList().Single().Day);
 
         w.Page("deletesave", stem);
         w.Page("bringback", stem, quit.Id);
@@ -316,10 +317,13 @@ public sealed class JobTests
     public void Exports_come_back_by_import_and_a_loose_save_imports_as_a_new_save()
     {
         using var w = RunAtTitle(out var stem, out var quit);
+        GameWorld.Enter(stem);
+        GameWorld.Quit();
+        w.Settle();
         var import = Path.Combine(w.Root, "Import");
         var exports = Path.Combine(w.Root, "Exports");
         w.Page("export", stem, quit.Id);
-        w.Page("exportrun", stem, "0", "1");
+        w.Page("exportrun", stem, "1", "1");
         Assert.Equal(2, Directory.GetFiles(exports, stem + "-*.slsave").Length);
         Assert.Contains(w.Toasts, toast => toast.StartsWith("toast info: Exported to " + stem + "-"));
 
@@ -330,8 +334,8 @@ public sealed class JobTests
         w.Page("importlist");
         Assert.Equal(3, w.PageCalls("imports").Last().At("files").GetArrayLength());
         w.Page("import");
-        Assert.Equal([BackupKind.Imported, BackupKind.Imported], w.Backups(stem).Select(meta => meta.Kind));
-        Assert.Contains("toast info: Imported 2 backup(s).", w.Toasts);
+        Assert.Equal(3, w.Backups(stem).Count(meta => meta.Kind == BackupKind.Imported));
+        Assert.Contains("toast info: Imported 3 backup(s).", w.Toasts);
 
         w.Page("importfile", "Loose.bytes");
         Assert.Equal(["Ann"], Listed);
