@@ -174,6 +174,18 @@ public sealed class BackupStoreTests : IDisposable
         Assert.Equal(BackupKind.Imported, Assert.Single(other.Of(Stem)).Kind);
     }
 
+    [Fact]
+    public void A_run_export_gives_the_save_now_an_id_no_backup_holds()
+    {
+        WriteSave("save");
+        var taken = Make();
+        var now = taken with { CreatedUtc = _now };
+        var package = Assert.IsType<Result<string>.Done>(_store.Export(Stem, new ExportPick(Saves, now, [taken.Id], false), _store.ImportPath, "run")).Value;
+
+        var other = new BackupStore(Path.Combine(_dir, "Other"), () => _now);
+        Assert.Equal(2, Assert.Single(other.ImportAll(Path.GetDirectoryName(package))).Count);
+    }
+
     [Theory]
     [InlineData("..", "20240501-100000-manual")]
     [InlineData("", "20240501-100000-manual")]
