@@ -862,6 +862,7 @@ internal sealed partial class Session
                 if (_isOpen)
                 {
                     _isOpen = false;
+                    _inRunStem = "";
                     HotkeyGate.Release(HotkeyHolder);
                 }
                 break;

@@ -199,6 +199,14 @@ public sealed class JobTests
         Assert.Contains("toast warning: Not while you are playing this save. Quit to the title screen first.", w.Toasts);
         Assert.Single(w.PageCalls("done"));
         Assert.Equal(["Ann"], Listed);
+
+        // A page reloaded while the screen is open leaves no run behind: at the title it is not refused.
+        w.Page("ready");
+        GameWorld.Quit();
+        GameWorld.Load();
+        w.Settle();
+        w.Page("gamelist");
+        Assert.Contains("game: the load screen lists 1 save(s)", w.Said);
     }
 
     [Fact] // 13
