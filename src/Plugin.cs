@@ -13,8 +13,8 @@ using UnityEngine;
 
 namespace SaveBackups;
 
-[BepInPlugin("com.dev.survivallog.savebackups", "Save Backups", "0.4.3")]
-[BepInDependency("com.dev.survivallog.exiledtoolkit", ">=0.19.0")]
+[BepInPlugin(Guid, "Save Backups", Version)]
+[BepInDependency(ToolkitGuid, ToolkitVersion)]
 public sealed class Plugin : BasePlugin
 {
     private const string Guid = "com.dev.survivallog.savebackups";

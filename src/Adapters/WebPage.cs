@@ -45,5 +45,5 @@ internal sealed class WebPage
     public void Done() => Run(".done()");
 
     /// <summary>Runs a call on the page's script object, doing nothing when the script is not there.</summary>
-    void Run(string call) => _page.Run("window.__slsavebackups&&window.__slsavebackups" + call);
+    void Run(string call) => _page.Run(Api + "&&" + Api + call);
 }
