@@ -316,9 +316,9 @@ internal sealed class GameSaves
     {
         var m = Manager;
         if (m == null) return (false, "the save manager is not loaded");
-        var result = m.DeleteGameSave(fileName);
+        var (deleted, message) = m.DeleteGameSave(fileName);
         // A missing message comes back blank so callers never get null text.
-        return (result.Item1, result.Item2 ?? "");
+        return (deleted, message ?? "");
     }
 
     /// <summary>Lists a run that is on disk but was never put on the game's list.</summary>

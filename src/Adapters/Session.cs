@@ -113,19 +113,19 @@ internal sealed partial class Session
             Directory.CreateDirectory(importPath);
             // A copy interrupted by a crash is not a backup: nothing in it is readable,
             // and nothing will rewrite it, so it is removed here rather than listed.
-            return (store.SweepPartials(), store.ExpireBin(binDays));
+            return (Swept: store.SweepPartials(), Expired: store.ExpireBin(binDays));
         }, done =>
         {
-            if (done.Item1 > 0)
+            if (done.Swept > 0)
             {
-                _log($"removed {done.Item1} unfinished backup(s) left by a crash");
+                _log($"removed {done.Swept} unfinished backup(s) left by a crash");
             }
 
             // A deletion can be taken back only for a while. Said, because it is
             // the one place a backup disappears without being asked.
-            if (done.Item2 > 0)
+            if (done.Expired > 0)
             {
-                _log($"{done.Item2} backup(s) were in the bin longer than {binDays} days and are deleted for good");
+                _log($"{done.Expired} backup(s) were in the bin longer than {binDays} days and are deleted for good");
             }
         }, ex => _log($"could not clear unfinished backups: {ex.Message}"));
     }
@@ -702,7 +702,7 @@ internal sealed partial class Session
         // The file is used when the run is not on screen, or when the loaded save yields nothing.
         stats ??= SaveReader.OfFile(Path.Combine(saveFolder, facts.FileName));
 
-        _worker.Run(() =>
+        _worker.Run<(Result<BackupMeta>? Made, Result<int>? Mirrored)>(() =>
         {
             // A second backup of a loop that has not advanced adds nothing, so no
             // copy of the save is written.
@@ -710,7 +710,7 @@ internal sealed partial class Session
             {
                 // A pair of nulls means skipped as a repeat. Backed reports that as "already has
                 // one" and not as a failure.
-                return (null as Result<BackupMeta>, null as Result<int>);
+                return (null, null);
             }
 
             var created = store.Create(saveFolder, facts, kind, version, dayText, shot?.Small, verify, stats, shot?.Large);
@@ -744,13 +744,13 @@ internal sealed partial class Session
         {
             // A mirror failure is reported even though the backup itself was made. The two results
             // are independent.
-            if (answer.Item2 is Result<int>.Failed mirrorFailed)
+            if (answer.Mirrored is Result<int>.Failed mirrorFailed)
             {
                 _log($"second copy in {second} failed: {mirrorFailed.Why}");
                 _page.Toast(Texts.Format(Texts.MirrorFailed, GameLanguage.IsChinese(), mirrorFailed.Why), ToastKind.Warning, 10);
             }
 
-            var made = answer.Item1;
+            var made = answer.Made;
 
             // Only a backup the player asked for says why it has no picture.
             if (isAsked && made is Result<BackupMeta>.Done && _settings.TakePictures && shot is null)
@@ -1122,14 +1122,14 @@ internal sealed partial class Session
 
         var store = _store;
         var version = _game.Version();
-        _worker.Run(() =>
+        _worker.Run<(BackupMeta? Meta, Result<Unit> Result)>(() =>
         {
             // The backup is looked up on the worker, so one removed since the page listed it is
             // reported as missing.
             var meta = store.Find(stem, id);
             if (meta is null)
             {
-                return (null as BackupMeta, Result.Failed<Unit>("no backup " + id));
+                return (null, Result.Failed<Unit>("no backup " + id));
             }
 
             // The current save is put aside first when it is there, so going back
@@ -1158,13 +1158,13 @@ internal sealed partial class Session
         {
             // The game took a deleted save off its list, so one brought back is listed again; either
             // way the list's entry is corrected from the restored save.
-            if (answer is { Item1: { } back, Item2: Result<Unit>.Done })
+            if (answer is { Meta: { } back, Result: Result<Unit>.Done })
             {
                 if (isDeleted) _game.AddEntry(RunFiles.MainFile(stem), back.Run.Name);
                 _game.RefreshEntry(RunFiles.MainFile(stem));
             }
 
-            if (answer.Item2 is Result<Unit>.Failed failed)
+            if (answer.Result is Result<Unit>.Failed failed)
             {
                 _log($"restore of {stem}/{id} failed: {failed.Why}");
                 // Each known reason from Restores gets its own message, and anything else gets the
@@ -1175,7 +1175,7 @@ internal sealed partial class Session
                     : failed.Why == Restores.FileGone ? Texts.RestoreGone
                     : Texts.RestoreFailed).Pick(GameLanguage.IsChinese()), ToastKind.Error);
             }
-            else if (_settings.AutoBackupToasts && answer.Item1 is { } meta)
+            else if (_settings.AutoBackupToasts && answer.Meta is { } meta)
             {
                 _page.Toast(Texts.Format(isDeleted ? Texts.BroughtBack : Texts.Restored, GameLanguage.IsChinese(), meta.Run.Name, meta.Run.Progress.Day + 1));
             }

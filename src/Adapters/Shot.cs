@@ -43,7 +43,7 @@ internal static class ShotTaker
         // Only the small picture is required; a failed large capture still yields a Shot, with
         // Large null.
         if (small == null) { return null; }
-        return new Shot(small, Capture(camera, LargeWidth, LargeHeight, LargeQuality, out var _));
+        return new Shot(small, Capture(camera, LargeWidth, LargeHeight, LargeQuality, out _));
     }
 
     static byte[] Capture(CameraManager camera, int width, int height, int quality, out string why)

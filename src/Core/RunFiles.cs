@@ -46,8 +46,7 @@ namespace SaveBackups.Core
             return Directory
                 .EnumerateFiles(folder)
                 .Select(Path.GetFileName)
-                .Where(name => Belongs(stem, name!))
-                .OfType<string>()
+                .Where(name => Belongs(stem, name))
                 .OrderBy(name => name, StringComparer.OrdinalIgnoreCase)
                 .ToList();
         }

@@ -14,13 +14,11 @@ public sealed record ImportOutcome(string File, BackupMeta Meta,
     /// that was already there does not count.</summary>
     public bool IsDone => Meta != null && !IsAlreadyThere;
 
-    /// <summary>The attempt count.</summary>
-    int count;
     /// <summary>
-    /// Init-only, so Count is set once when the outcome is built and never changes after; it plays
-    /// no part in IsDone.
+    /// How many backups it brought in. Init-only, so Count is set once when the outcome is built and
+    /// never changes after; it plays no part in IsDone.
     /// </summary>
-    public int Count { get => count; init => count = value; }
+    public int Count { get; init; }
 }
 
 /// <summary>
