@@ -39,9 +39,9 @@ internal sealed class GameSaves
     /// <summary>What the run now loaded is at, or null when there is no run to back up.</summary>
     public RunFacts CurrentRun()
     {
-        var m = Manager;
-        if (m == null || !m.IsInBattle) return null;            // nothing is taking a backup off a read of the title or the main screen
-        var save = m.GetGameSave();
+        var manager = Manager;
+        if (manager == null || !manager.IsInBattle) return null;            // nothing is taking a backup off a read of the title or the main screen
+        var save = manager.GetGameSave();
         if (save == null || string.IsNullOrEmpty(save.FileName)) return null;
         var child = new HistoryChild();
         // A fresh entry is filled from the loaded save so the facts come out in the same shape as
@@ -55,9 +55,9 @@ internal sealed class GameSaves
     /// <summary>The save the game has open, whatever it is called.</summary>
     public static string CurrentFile()
     {
-        var m = Manager;
-        if (m == null || !m.IsInBattle) return null;
-        var file = m.GetGameSave()?.FileName;
+        var manager = Manager;
+        if (manager == null || !manager.IsInBattle) return null;
+        var file = manager.GetGameSave()?.FileName;
         return string.IsNullOrEmpty(file) ? null : file;
     }
 
@@ -84,10 +84,10 @@ internal sealed class GameSaves
     /// when that screen is confirmed without remembering it onto the screen itself.</summary>
     public static int PendingEndingId()
     {
-        var m = Manager;
-        if (m == null || !m.IsInBattle) return 0;
+        var manager = Manager;
+        if (manager == null || !manager.IsInBattle) return 0;
         // Any missing link in the chain gives 0, the same answer as no pending ending.
-        return m.GetGameSave()?.CurSave?.PendingEndingChoiceEventId ?? 0;
+        return manager.GetGameSave()?.CurSave?.PendingEndingChoiceEventId ?? 0;
     }
 
     /// <summary>The day the loaded run is on, phrased the way the game words it, or blank when that is not there.</summary>
@@ -95,8 +95,8 @@ internal sealed class GameSaves
     {
         try
         {
-            var m = Manager;
-            var save = m != null && m.IsInBattle ? m.GetGameSave() : null;
+            var manager = Manager;
+            var save = manager != null && manager.IsInBattle ? manager.GetGameSave() : null;
             var child = save?.CurSave;
             if (child == null) return "";              // nothing loaded, so nothing to phrase
             var text = GameSaveManager.GetDayDescription(child, child.Day);
@@ -112,15 +112,15 @@ internal sealed class GameSaves
     /// stamps its own name over the copy and a second copy of the same run would otherwise open as the first.</summary>
     public string MakeOwnRun(string saveFolder, string newFile, IReadOnlyList<string> copied)
     {
-        var m = Manager;
-        if (m == null) return "the save manager is not loaded";
+        var manager = Manager;
+        if (manager == null) return "the save manager is not loaded";
         // The stem is only used to recognise the copy's main file among the copied files.
         var stem = SaveBackups.Core.RunFiles.Stem(newFile);
 
         // The copy exists now, and its own name has to be on the sheet before anything reads the list.
         try
         {
-            var sheet = m.PeekGameSave(newFile);
+            var sheet = manager.PeekGameSave(newFile);
             if (sheet == null) return "the game could not read the copy";
             // The copy carries the source run's file name until this is stamped over it and
             // written back.
@@ -132,16 +132,16 @@ internal sealed class GameSaves
 
         // A snapshot belongs to one run, so each one is rewritten to name its own run, and one that cannot
         // be read as the snapshot it is named after is dropped rather than copied along with that name.
-        foreach (var id in copied)
+        foreach (var file in copied)
         {
             // The main file was rewritten above, so rewriting it again as a snapshot is skipped.
-            if (string.Equals(id, SaveBackups.Core.RunFiles.MainFile(stem), System.StringComparison.OrdinalIgnoreCase)) continue;
-            var path = System.IO.Path.Combine(saveFolder, id);
+            if (string.Equals(file, SaveBackups.Core.RunFiles.MainFile(stem), System.StringComparison.OrdinalIgnoreCase)) continue;
+            var path = System.IO.Path.Combine(saveFolder, file);
             try
             {
                 // Round snapshots are tested first and also hold a whole save, whose own file name
                 // has to change with them.
-                if (id.EndsWith(".round.bytes", System.StringComparison.OrdinalIgnoreCase))
+                if (file.EndsWith(".round.bytes", System.StringComparison.OrdinalIgnoreCase))
                 {
                     var round = MemoryPackToolsExpand.DeserializeObject<RebirthRoundSnapshot>(TemporaryFile.ReadFileBytes(path));
                     if (round == null) throw new System.InvalidOperationException("empty");
@@ -149,7 +149,7 @@ internal sealed class GameSaves
                     if (round.Save != null) round.Save.FileName = newFile;
                     TemporaryFile.WritFile(path, MemoryPackToolsExpand.SerializeObject(round), false);
                 }
-                else if (id.Contains(".snap", System.StringComparison.OrdinalIgnoreCase))
+                else if (file.Contains(".snap", System.StringComparison.OrdinalIgnoreCase))
                 {
                     var day = MemoryPackToolsExpand.DeserializeObject<RebirthDaySnapshot>(TemporaryFile.ReadFileBytes(path));
                     if (day == null) throw new System.InvalidOperationException("empty");
@@ -166,7 +166,7 @@ internal sealed class GameSaves
         {
             // Read from disk rather than from the game's set of saves, which may still hold the run the
             // copy was made from and would then answer with that one's sheet.
-            var sheet = m.PeekGameSave(newFile);
+            var sheet = manager.PeekGameSave(newFile);
             // Null means the copy opens as its own run; any text is the reason it may not.
             return sheet != null && string.Equals(sheet.FileName, newFile, System.StringComparison.OrdinalIgnoreCase)
                 ? null : "the copy still names the old save inside";
@@ -264,8 +264,8 @@ internal sealed class GameSaves
     /// <summary>Gives a run a new name. Changes nothing else one of their records holds.</summary>
     public bool Rename(string fileName, string name)
     {
-        var m = Manager;
-        var list = HasHistory() ? m.GetHistoryList() : null;
+        var manager = Manager;
+        var list = HasHistory() ? manager.GetHistoryList() : null;
         if (list == null) return false;
         for (int i = 0; i < list.Count; i++)
         {
@@ -274,11 +274,11 @@ internal sealed class GameSaves
             // Only the first entry for the file is renamed; the method returns straight after it.
             child.Name = name;
             // The game holds the list in memory, so it is written out for the new name to last.
-            m.PersistHistoryData();
+            manager.PersistHistoryData();
             // The run's own sheet holds a name too, so it is changed in step rather than left for the two to disagree.
             try
             {
-                var sheet = m.PeekGameSave(fileName);
+                var sheet = manager.PeekGameSave(fileName);
                 if (sheet != null)
                 {
                     sheet.Name = name;
@@ -296,27 +296,27 @@ internal sealed class GameSaves
     /// <summary>Corrects the list's own entry for a run from its sheet, which is what the game shows in the load screen.</summary>
     public void RefreshEntry(string fileName)
     {
-        var m = Manager;
-        var list = m?.GetHistoryList();
-        if (m == null || list == null) return;
+        var manager = Manager;
+        var list = manager?.GetHistoryList();
+        if (manager == null || list == null) return;
         for (int i = 0; i < list.Count; i++)
         {
             var child = list[i];
             if (child == null || !string.Equals(child.FileName, fileName, System.StringComparison.OrdinalIgnoreCase)) continue;
-            var sheet = m.PeekGameSave(fileName);
+            var sheet = manager.PeekGameSave(fileName);
             // The entry is written out even when the sheet cannot be read, in which case it is
             // left unchanged.
             if (sheet != null) GameSaveManager.AssignChildMetaFromGameSave(child, sheet);
-            m.PersistHistoryData();
+            manager.PersistHistoryData();
             return;
         }
     }
 
     public (bool deleted, string message) Delete(string fileName)
     {
-        var m = Manager;
-        if (m == null) return (false, "the save manager is not loaded");
-        var (deleted, message) = m.DeleteGameSave(fileName);
+        var manager = Manager;
+        if (manager == null) return (false, "the save manager is not loaded");
+        var (deleted, message) = manager.DeleteGameSave(fileName);
         // A missing message comes back blank so callers never get null text.
         return (deleted, message ?? "");
     }
@@ -324,10 +324,10 @@ internal sealed class GameSaves
     /// <summary>Lists a run that is on disk but was never put on the game's list.</summary>
     public bool AddEntry(string fileName, string name)
     {
-        var m = Manager;
-        if (m == null) return false;
+        var manager = Manager;
+        if (manager == null) return false;
         // True only says the manager was there to ask, not that the entry was added.
-        m.AddHistoryEntry(fileName, name);
+        manager.AddHistoryEntry(fileName, name);
         return true;
     }
 

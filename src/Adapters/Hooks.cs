@@ -11,15 +11,15 @@ namespace SaveBackups.Adapters;
 internal static class Hooks
 {
     internal static Session Session;
-    static PatchKit _hooks;
+    static PatchKit _kit;
     const string HookRun = "running a save hook, the game carried on without the mod";
     static Il2CppSystem.Type _mainScreenType;
 
     /// <summary>Wires the hooks above into the game through the toolkit, saying what goes missing
     /// when one of them cannot be put in.</summary>
-    public static void Apply(PatchKit hooks)
+    public static void Apply(PatchKit kit)
     {
-        _hooks = hooks;
+        _kit = kit;
         // Each hook is put in on its own, so one that cannot be found loses only the backups its
         // text names.
         Patch(typeof(CountUpTimer), nameof(CountUpTimer.CaptureRebirthDaySnapshot), null, nameof(AfterMorningSave), "morning backups are not made");
@@ -35,7 +35,7 @@ internal static class Hooks
     }
 
     static void Patch(Type type, string method, string prefix, string postfix, string without) =>
-        _hooks?.Patch(typeof(Hooks), type, method, prefix: prefix, postfix: postfix, without: without);
+        _kit?.Patch(typeof(Hooks), type, method, prefix: prefix, postfix: postfix, without: without);
 
     static void AfterMorningSave() => Guard(() => Session?.MorningSaved());
     static void BeforeLeaveRun() => Guard(() => Session?.LeavingRun());
@@ -84,5 +84,5 @@ internal static class Hooks
         catch (Exception ex) { ReportOnce(ex); }
     }
 
-    static void ReportOnce(Exception ex) => _hooks?.Fail(HookRun, ex);
+    static void ReportOnce(Exception ex) => _kit?.Fail(HookRun, ex);
 }

@@ -28,11 +28,11 @@ internal static class LiveMaxes
         foreach (var attr in Maxes)
         {
             if (!attrs.AttrDict.ContainsKey(attr)) continue;
-            int now = attrs.GetTotalValue_Int(attr);
+            int total = attrs.GetTotalValue_Int(attr);
             var key = LiveMax.Key((int)attr);
             // A total of zero or below is never written, and a counter already at the total is
             // left alone, so an unchanged value costs no write.
-            if (now > 0 && GameCounter.GetCounter(key) != now) GameCounter.SetCounter(key, now);
+            if (total > 0 && GameCounter.GetCounter(key) != total) GameCounter.SetCounter(key, total);
         }
     }
 }

@@ -943,13 +943,13 @@ internal sealed partial class Session
                 Restore(restoreCommand.Stem, restoreCommand.Id, isDeleted: false);
                 break;
 
-            case PageCommand.DeleteSave freshDelete:
-                if (IsPlaying(freshDelete.Stem))
+            case PageCommand.DeleteSave deleteCommand:
+                if (IsPlaying(deleteCommand.Stem))
                 {
                     break;
                 }
 
-                DeleteSave(freshDelete.Stem);
+                DeleteSave(deleteCommand.Stem);
                 break;
 
             case PageCommand.Rename renameCommand:
@@ -961,14 +961,14 @@ internal sealed partial class Session
                 Rename(renameCommand.Stem, renameCommand.Name);
                 break;
 
-            case PageCommand.BringBack backInCommand:
-                if (IsPlaying(backInCommand.Stem))
+            case PageCommand.BringBack bringBackCommand:
+                if (IsPlaying(bringBackCommand.Stem))
                 {
                     break;
                 }
 
                 // A run the game no longer lists is brought back as a deleted one.
-                Restore(backInCommand.Stem, backInCommand.Id, !_game.IsListed(RunFiles.MainFile(backInCommand.Stem)));
+                Restore(bringBackCommand.Stem, bringBackCommand.Id, !_game.IsListed(RunFiles.MainFile(bringBackCommand.Stem)));
                 break;
 
             case PageCommand.Pin pinCommand:
@@ -1055,8 +1055,8 @@ internal sealed partial class Session
                 EmptyBin();
                 break;
 
-            case PageCommand.Set setSetting:
-                SetSetting(setSetting.Id, setSetting.Value);
+            case PageCommand.Set setCommand:
+                SetSetting(setCommand.Id, setCommand.Value);
                 break;
 
             case PageCommand.Typing typingCommand:
@@ -1504,9 +1504,9 @@ internal sealed partial class Session
                     var stats = SaveReader.OfFile(Path.Combine(store.RunFolder(stem), meta.Id, RunFiles.MainFile(stem)));
                     if (stats is not null)
                     {
-                        var with = meta with { Stats = stats };
-                        filled.Add(with);
-                        results.Add(with);
+                        var withStats = meta with { Stats = stats };
+                        filled.Add(withStats);
+                        results.Add(withStats);
                         continue;
                     }
                 }

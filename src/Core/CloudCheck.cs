@@ -3,11 +3,11 @@ using System.Collections.Generic;
 
 namespace SaveBackups.Core;
 
-/// <summary>Asking the cloud folder whether it knows the attempt this game
-/// has reached.</summary>
+/// <summary>Asking the save folder, which the cloud may overwrite, whether it
+/// holds the run as far as its backups reached.</summary>
 public static class CloudCheck
 {
-    /// <summary>A backup of THIS attempt that is AHEAD of what <paramref
+    /// <summary>A backup of this run that is ahead of what <paramref
     /// name="listed"/> says the folder holds -- or null when it holds
     /// everything that matters.</summary>
     /// <remarks>
@@ -19,16 +19,16 @@ public static class CloudCheck
         // Stays null when no counted backup passes the filters, and then the folder is taken to
         // hold everything.
         BackupMeta newest = null;
-        foreach (var b in backups)
+        foreach (var backup in backups)
         {
             // Kinds outside Morning (the day's backup), Quit (the run as last played) and Manual never
             // take part, however new they are.
-            if (!Counts(b.Kind)) continue;
+            if (!Counts(backup.Kind)) continue;
             // A backup written before the folder settled cannot be the
             // behind one.
-            if (settledUtc.HasValue && b.CreatedUtc <= settledUtc.Value) continue;
+            if (settledUtc.HasValue && backup.CreatedUtc <= settledUtc.Value) continue;
             // Strictly later wins, so on equal times the first one in the list is kept.
-            if (newest == null || b.CreatedUtc > newest.CreatedUtc) newest = b;
+            if (newest == null || backup.CreatedUtc > newest.CreatedUtc) newest = backup;
         }
         return newest != null && IsFurther(newest.Run.Progress, listed)
             ? newest : null;

@@ -80,7 +80,7 @@ public abstract record PageCommand
             ("rename", 2) => Notes.Decode(parts[2]) is { } name ? new Rename(A(0), name) : null,
             ("pin", 3) => Flag(A(2)) is { } pinned ? new Pin(A(0), A(1), pinned) : null,
             ("note", 3) => Notes.Decode(parts[3]) is { } note ? new Note(A(0), A(1), note) : null,
-            ("runpin", 2) => Flag(A(1)) is { } starred ? new RunPin(A(0), starred) : null,
+            ("runpin", 2) => Flag(A(1)) is { } pinned ? new RunPin(A(0), pinned) : null,
             ("savenote", 2) => Notes.Decode(parts[2]) is { } saveNote ? new SaveNote(A(0), saveNote) : null,
             ("exportrun", 3) => Flag(A(1)) is { } all && Flag(A(2)) is { } extras ? new ExportRun(A(0), all, extras) : null,
             ("importfile", 1) => new ImportFile(A(0)),

@@ -27,7 +27,7 @@ public static class PageModel
             group.Add(meta);
         }
         // Each group is sorted newest first, so index 0 is always the most recent backup. The
-        // deleted list's ordering and the "anyone" entry rely on this.
+        // deleted list's ordering and the "deleted" entries rely on this.
         foreach (var list in backupsOf.Values) list.Sort((a, b) => b.CreatedUtc.CompareTo(a.CreatedUtc));
 
         // The writer is disposed, and so flushed, when its block closes. The stream is read only
@@ -59,7 +59,7 @@ public static class PageModel
                 string stem = RunFiles.Stem(view.FileName);
                 List<BackupMeta> backups = backupsOf.TryGetValue(stem, out List<BackupMeta>? own) ? own : new List<BackupMeta>();
                 DateTime? settled = screen.Settled.TryGetValue(stem, out DateTime at) ? at : null;
-                RunNote note = screen.Notes.TryGetValue(stem, out RunNote n) ? n : RunNote.Empty;
+                RunNote note = screen.Notes.TryGetValue(stem, out RunNote found) ? found : RunNote.Empty;
                 listed.Add(stem);
 
                 json.WriteStartObject();
@@ -117,17 +117,17 @@ public static class PageModel
             // always exists.
             foreach (KeyValuePair<string, List<BackupMeta>> pair in backupsOf.Where(pair => !listed.Contains(pair.Key)).OrderByDescending(pair => pair.Value[0].CreatedUtc))
             {
-                BackupMeta anyone = pair.Value[0];
-                RunNote n = screen.Notes.TryGetValue(pair.Key, out RunNote dn) ? dn : RunNote.Empty;
+                BackupMeta newest = pair.Value[0];
+                RunNote note = screen.Notes.TryGetValue(pair.Key, out RunNote found) ? found : RunNote.Empty;
                 json.WriteStartObject();
                 json.WriteString("stem", pair.Key);
-                json.WriteString("name", anyone.Run.Name);
-                json.WriteNumber("day", anyone.Run.Progress.Day + 1);
-                json.WriteNumber("turn", anyone.Run.Progress.Turn);
-                json.WriteNumber("survivor", anyone.Run.SurvivorId);
+                json.WriteString("name", newest.Run.Name);
+                json.WriteNumber("day", newest.Run.Progress.Day + 1);
+                json.WriteNumber("turn", newest.Run.Progress.Turn);
+                json.WriteNumber("survivor", newest.Run.SurvivorId);
                 // The bin countdown runs from the recorded deletion time when one is noted.
                 // Otherwise it falls back to the group's newest backup time.
-                json.WriteNumber("daysLeft", DaysLeft(n.DeletedAt ?? anyone.CreatedUtc, screen.BinDays, screen.NowUtc));
+                json.WriteNumber("daysLeft", DaysLeft(note.DeletedAt ?? newest.CreatedUtc, screen.BinDays, screen.NowUtc));
                 WriteBackups(json, pair.Value, screen.GameVersion);
                 json.WriteEndObject();
             }
