@@ -8,7 +8,7 @@ using SaveBackups.Core;
 
 namespace SaveBackups.Adapters
 {
-    // Reads game save containers through the game's own serializer. Unreadable data returns nil.
+    // Reads game save containers through the game's own serializer. Unreadable data returns null.
     internal static class SaveReader
     {
         private const int Satiety = 1, Mood = 2, Stamina = 3, Life = 5;
@@ -16,14 +16,14 @@ namespace SaveBackups.Adapters
         private const string SnapMark = ".snap";
         private const string RoundFile = ".round.bytes";
 
-        // The run of the loaded game, or nil when no battle is in progress.
+        // The run of the loaded game, or null when no battle is in progress.
         public static SaveStats Current()
         {
             try
             {
                 var manager = GameSingleton.Existing<GameSaveManager>();
                 // The save is read only while a battle is in progress. Outside a battle, or if the
-                // manager is missing or throws, the result is nil.
+                // manager is missing or throws, the result is null.
                 return manager != null && manager.IsInBattle ? Of(manager.GetGameSave()) : null;
             }
             catch
@@ -37,11 +37,11 @@ namespace SaveBackups.Adapters
         public static SaveStats Of(GameSaveData save)
         {
             // A null container gives a null child and zero planning points, which the child
-            // overload turns into nil.
+            // overload turns into null.
             return Of(save?.CurSave, save == null ? 0 : save.FaithPoint);
         }
 
-        // A save container off disk, or nil when the game cannot read it.
+        // A save container off disk, or null when the game cannot read it.
         public static SaveStats OfFile(string path)
         {
             try
@@ -169,7 +169,7 @@ namespace SaveBackups.Adapters
         // A round snapshot (.round.bytes) carries a whole save container and is written as it is. A day
         // snapshot (.snap) only carries the child: it replaces the live save's child, keeping the live
         // totals and clearing the pending settlement, death and ending choices.
-        // Returns the error text, or nil on success.
+        // Returns the error text, or null on success.
         public static string SnapshotAsNew(
             string saveFolder,
             string stem,

@@ -2,12 +2,12 @@ using System;
 
 namespace SaveBackups.Core;
 
-/// <summary>Immutable per-stage kept-count limits (records with `with`).</summary>
+/// <summary>Immutable per-kind kept-count limits (records with `with`).</summary>
 public sealed record Limits(
     int Morning, int Quit, int Rebirth, int Manual, int Safety, int Expedition,
     int Wave, int Ending, int Timer, long MaxTotalBytes)
 {
-    /// <summary>Kept-count ceiling for a stage kind.</summary>
+    /// <summary>Kept-count ceiling for a backup kind.</summary>
     public int For(BackupKind kind) => kind switch
     {
         BackupKind.Morning     => Morning,

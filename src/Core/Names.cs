@@ -3,7 +3,7 @@ using System.IO;
 namespace SaveBackups.Core;
 
 /// <summary>
-/// Whether a name made up somewhere outside can be turned into a folder NAME
+/// Whether a name made up somewhere outside can be turned into a folder name
 /// at all, before anything is done with it.
 /// </summary>
 public static class Names

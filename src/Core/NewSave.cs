@@ -4,16 +4,16 @@ using System.Globalization;
 namespace SaveBackups.Core;
 
 /// <summary>
-/// Naming the brand new attempt's save, and the copying rules built on it.
+/// Naming a brand new run's save, and the copying rules built on it.
 /// </summary>
 public static class NewSave
 {
-    /// <summary>A save stem for a brand new attempt, named after the CLOCK.
+    /// <summary>A save stem for a brand new run, named after the clock.
     /// <paramref name="isTaken"/> says which stems are already in use; null
     /// when every candidate is taken.</summary>
     public static string FreeStem(DateTime localNow, Func<string, bool> isTaken)
     {
-        // Second precision, so two new attempts in the same second clash and get a suffix:
+        // Second precision, so two new runs in the same second clash and get a suffix:
         // Save_2024_05_01_10_00_00 first, then _2, _3 and so on.
         var stem = "Save_" + localNow.ToString("yyyy_MM_dd_HH_mm_ss",
             CultureInfo.InvariantCulture);
@@ -24,7 +24,7 @@ public static class NewSave
         return null;
     }
 
-    /// <summary>The file renamed from one attempt's save under another, case
+    /// <summary>The file renamed from one run's save under another, case
     /// insensitive like the whole mod.</summary>
     public static string Rename(string fileName, string fromStem, string toStem)
     {
@@ -37,7 +37,7 @@ public static class NewSave
         return toStem + fileName.Substring(fromStem.Length);
     }
 
-    /// <summary>Whether a file of a deck save is copied along with it: every
+    /// <summary>Whether a file of a save is copied along with it: every
     /// file that belongs to the stem, except the ".bytes.ending." markers.
     /// </summary>
     public static bool IsCopied(string stem, string fileName) =>

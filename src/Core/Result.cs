@@ -1,10 +1,10 @@
 namespace SaveBackups.Core;
 
-/// <summary>Stage failure guardrail: a value or a categorized Failed(why), never a bare bool.</summary>
+/// <summary>An outcome: a value or a categorized Failed(why), never a bare bool.</summary>
 public abstract record Result<T>
 {
     /// <summary>
-    /// Success case carrying the stage's value; callers pattern-match Done or Failed.
+    /// Success case carrying the outcome's value; callers pattern-match Done or Failed.
     /// </summary>
     public sealed record Done(T Value) : Result<T>;
     public sealed record Failed(string Why) : Result<T>;

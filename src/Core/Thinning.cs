@@ -1,7 +1,7 @@
 namespace SaveBackups.Core;
 
 /// <summary>Thinning policy: keep all kept slots for KeepAllDays, then one per local day
-/// up to DailyDays. Off = thinning disabled for this stage.</summary>
+/// up to DailyDays. Off = thinning disabled.</summary>
 public sealed record Thinning(int KeepAllDays, int DailyDays, bool PerLoop)
 {
     /// <summary>

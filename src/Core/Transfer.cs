@@ -5,7 +5,7 @@ using System.IO;
 namespace SaveBackups.Core;
 
 /// <summary>
-/// What bringing in one backup did. Built to be READ, and to be clear.
+/// What bringing in one backup did. Built to be read, and to be clear.
 /// </summary>
 public sealed record ImportOutcome(string File, BackupMeta Meta,
     bool IsAlreadyThere, string Why)
@@ -22,7 +22,7 @@ public sealed record ImportOutcome(string File, BackupMeta Meta,
 }
 
 /// <summary>
-/// One backup file FOUND in a folder, as the import scan keeps it. Built to
+/// One backup file found in a folder, as the import scan keeps it. Built to
 /// be compared without opening a file: its bytes and time against the save
 /// folder, and then, for the ones that really are new, its newest save --
 /// which is what callers label an added backup with, and what they sort by
@@ -32,7 +32,7 @@ public sealed record ImportCandidate(string File, bool IsLoose, long Bytes,
     DateTime WrittenUtc, BackupMeta Newest, int Points);
 
 /// <summary>
-/// One deck save chosen to travel on its own. Chosen by Id, never by file.
+/// One save chosen to travel on its own. Chosen by Id, never by file.
 /// </summary>
 public sealed record ExportPick(string SaveFolder, BackupMeta Now,
     IReadOnlyList<string> Ids, bool WithExtras);
