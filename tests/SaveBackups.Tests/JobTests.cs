@@ -149,7 +149,7 @@ public sealed class JobTests
         Assert.Contains("Thinned", File.ReadAllText(Path.Combine(binned, "bin.json")));
         Assert.Equal(3, Directory.GetDirectories(Path.Combine(second, stem)).Length);
         Assert.True(File.Exists(Path.Combine(w.Folder(stem, kept[1].Id), "shot.jpg")));
-        Assert.Equal((new Meter(50, 0), 8), (kept[1].Stats.Satiety, kept[1].Stats.ItemTotal));
+        Assert.Equal((50, 8), (kept[1].Stats.Satiety.Value, kept[1].Stats.ItemTotal));
     }
 
     [Fact] // 11
