@@ -27,7 +27,7 @@ public static class PageModel
             group.Add(meta);
         }
         // Each group is sorted newest first, so index 0 is always the most recent backup. The
-        // deleted list's ordering and the "deleted" entries rely on this.
+        // deleted list's ordering and the newest backup each of its entries names rely on this.
         foreach (var list in backupsOf.Values) list.Sort((a, b) => b.CreatedUtc.CompareTo(a.CreatedUtc));
 
         // The writer is disposed, and so flushed, when its block closes. The stream is read only
